@@ -32,4 +32,12 @@ namespace Blackout
 
         static SF_SkillDefOf() => DefOfHelper.EnsureInitializedInCtor(typeof(SF_SkillDefOf));
     }
+
+    [DefOf]
+    public static class SF_LetterDefOf
+    {
+        public static LetterDef SF_RansomOffer;
+
+        static SF_LetterDefOf() => DefOfHelper.EnsureInitializedInCtor(typeof(SF_LetterDefOf));
+    }
 }

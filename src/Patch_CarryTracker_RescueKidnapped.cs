@@ -52,7 +52,7 @@ namespace Blackout
                 }
                 
                 // Unregister from kidnapping system
-                kidnappedManager.UnregisterKidnapping(kidnappedPawn, fromRescue: true);
+                kidnappedManager.UnregisterKidnapping(kidnappedPawn, rescued: true);
             }
         }
     }

@@ -100,7 +100,7 @@ namespace Blackout
 
         /// <summary>
         /// Faction and guest status are cleared before the drop pod lands, and the kidnapping is
-        /// unregistered with fromRescue true, as in the carry rescue.
+        /// unregistered with rescued true, as in the carry rescue.
         /// </summary>
         private static void ReleaseKidnappedPawn(KidnappedPawnData data, Map map)
         {
@@ -128,7 +128,7 @@ namespace Blackout
             );
 
             // Unregister from kidnapping system
-            KidnappedWorldComponent.Instance?.UnregisterKidnapping(pawn, fromRescue: true);
+            KidnappedWorldComponent.Instance?.UnregisterKidnapping(pawn, rescued: true);
 
             // Send notification
             Find.LetterStack.ReceiveLetter(

@@ -1,0 +1,53 @@
+/*
+ * The ransom offer itself: SendRansomLetter puts a choice letter on the letter stack that names
+ * the captive, the kidnapping faction and the price. Paying runs ExecuteRansomPayment, which
+ * checks the silver and brings the pawn home; refusing closes the letter. Either choice removes
+ * the letter.
+ */
+using System.Collections.Generic;
+using RimWorld;
+using Verse;
+
+namespace Blackout
+{
+    public static partial class RansomSystem
+    {
+        private static void SendRansomLetter(KidnappedPawnData data, int price)
+        {
+            var letter = (ChoiceLetter_RansomOffer)LetterMaker.MakeLetter(
+                "LetterLabelRansomOffer".Translate(),
+                "LetterRansomOffer".Translate(data.pawn.Named("PAWN"), data.kidnappingFaction.Named("FACTION"), price.Named("PRICE")),
+                SF_LetterDefOf.SF_RansomOffer);
+            letter.data = data;
+            letter.price = price;
+            Find.LetterStack.ReceiveLetter(letter);
+        }
+
+        public class ChoiceLetter_RansomOffer : ChoiceLetter
+        {
+            public KidnappedPawnData data;
+            public int price;
+
+            public override IEnumerable<DiaOption> Choices
+            {
+                get
+                {
+                    yield return new DiaOption("RansomPay".Translate(price))
+                    {
+                        action = () =>
+                        {
+                            Find.LetterStack.RemoveLetter(this);
+                            ExecuteRansomPayment(data, price);
+                        },
+                        resolveTree = true
+                    };
+                    yield return new DiaOption("RansomRefuse".Translate())
+                    {
+                        action = () => Find.LetterStack.RemoveLetter(this),
+                        resolveTree = true
+                    };
+                }
+            }
+        }
+    }
+}
