@@ -1,9 +1,10 @@
 /*
- * Static handles to the mod's hediff, damage and skill defs. RimWorld's DefOf mechanism fills each
+ * Static handles to the mod's hediff, damage, skill, letter and site part defs. RimWorld's DefOf mechanism fills each
  * field by matching its name to a loaded def of that type, and the other files read the defs
  * through these classes.
  */
 using RimWorld;
+using RimWorld.Planet;
 using Verse;
 
 namespace Blackout
@@ -39,5 +40,13 @@ namespace Blackout
         public static LetterDef SF_RansomOffer;
 
         static SF_LetterDefOf() => DefOfHelper.EnsureInitializedInCtor(typeof(SF_LetterDefOf));
+    }
+
+    [DefOf]
+    public static class SF_SitePartDefOf
+    {
+        public static SitePartDef SF_KidnapperCamp;
+
+        static SF_SitePartDefOf() => DefOfHelper.EnsureInitializedInCtor(typeof(SF_SitePartDefOf));
     }
 }

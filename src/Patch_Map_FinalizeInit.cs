@@ -30,8 +30,8 @@ namespace Blackout
                 // Check if there's a kidnapped pawn for this site
                 KidnappedPawnData data = KidnapperCampUtility.GetDataForSite(site);
                 
-                // A record whose pawn is null is skipped, so nothing is spawned for it.
-                if (data != null && data.pawn != null)
+                // A record whose pawn is null, or whose pawn the camp's GenStep already placed, is skipped.
+                if (data != null && data.pawn != null && !data.pawn.Spawned)
                 {
                     Log.Message($"[Kidnapped] Spawning kidnapped pawn {data.pawn.LabelShort} on rescue site map");
                     SpawnKidnappedPawn(__instance, data.pawn, site.Faction);

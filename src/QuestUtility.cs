@@ -1,5 +1,5 @@
 /*
- * Builds the rescue opportunity for a kidnapping. It checks the record, creates a bandit-camp site
+ * Builds the rescue opportunity for a kidnapping. It checks the record, creates a kidnapper-camp site
  * owned by the kidnapping faction on a chosen world tile, adds the site to the world, stores it on
  * the record and sends a letter pointing at it. The tile search tries near the kidnapper
  * settlement closest to the player's home, then near the home itself, then any settlement tile for
@@ -60,8 +60,8 @@ namespace Blackout
                 return null;
             }
 
-            // Create site using standard camp layout (or similar)
-            Site site = SiteMaker.MakeSite(SitePartDefOf.BanditCamp, tile, data.kidnappingFaction, true, StorytellerUtility.DefaultThreatPointsNow(Find.AnyPlayerHomeMap));
+            // Create site with the kidnapper camp layout
+            Site site = SiteMaker.MakeSite(SF_SitePartDefOf.SF_KidnapperCamp, tile, data.kidnappingFaction, true, StorytellerUtility.DefaultThreatPointsNow(Find.AnyPlayerHomeMap));
             // The site's threat points come from whichever player home map Find.AnyPlayerHomeMap
             // returns at this moment.
             if (site == null)
@@ -145,9 +145,19 @@ namespace Blackout
             return false;
         }
 
+        /// <summary>
+        /// The quest fails when its captive is killed; its signal tags carry the quest's id.
+        /// </summary>
         private static Quest GenerateQuest(KidnappedPawnData data, Site site)
         {
-            return null;
+            Quest quest = Quest.MakeRaw();
+            quest.name = "RescueQuestName".Translate(data.pawn.Named("PAWN"));
+            string captiveKilled = "Quest" + quest.id + ".CaptiveKilled";
+            quest.AddPart(new QuestPart_PawnKilled { pawn = data.pawn, inSignal = "Quest" + quest.id + ".Initiated", outSignal = captiveKilled });
+            quest.AddPart(new QuestPart_SiteExists { site = site, inSignal = "Quest" + quest.id + ".Initiated" });
+            quest.AddPart(new QuestPart_QuestEnd { inSignal = captiveKilled, outcome = QuestEndOutcome.Fail });
+            Find.QuestManager.Add(quest);
+            return quest;
         }
 
         /// <summary>

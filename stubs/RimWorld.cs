@@ -73,7 +73,6 @@ namespace RimWorld
     [DefOf] public static class ThingDefOf { public static ThingDef Silver; public static ThingDef Human; }
     [DefOf] public static class LetterDefOf { public static LetterDef NegativeEvent, PositiveEvent, Death; }
     [DefOf] public static class MessageTypeDefOf { public static MessageTypeDef RejectInput, PositiveEvent; }
-    [DefOf] public static class SitePartDefOf { public static SitePartDef BanditCamp; }
     [DefOf] public static class DutyDefOf { public static DutyDef Defend; }
     [DefOf] public static class PawnGroupKindDefOf { public static PawnGroupKindDef Combat; }
 
@@ -249,6 +248,9 @@ namespace RimWorld
         public bool Historical => State != QuestState.Ongoing;
         public string GetUniqueLoadID() => "Quest_" + id;
 
+        /// <summary>A new empty quest with the next free id; the caller adds its parts and hands it to the QuestManager.</summary>
+        public static Quest MakeRaw() => new Quest { id = Current.Game.questManager.QuestsListForReading.Select(q => q.id + 1).DefaultIfEmpty(1).Max() };
+
         public void AddPart(QuestPart part)
         {
             part.quest = this;
@@ -277,6 +279,24 @@ namespace RimWorld
         public virtual void Notify_QuestSignalReceived(Signal signal) { }
         public virtual void Notify_PawnKilled(Pawn pawn, DamageInfo? dinfo) { }
         public virtual void ExposeData() { }
+    }
+
+    /// <summary>Ends its quest with the outcome when inSignal arrives.</summary>
+    public class QuestPart_QuestEnd : QuestPart
+    {
+        public string inSignal;
+        public QuestEndOutcome outcome;
+
+        public override void Notify_QuestSignalReceived(Signal signal)
+        {
+            if (signal.tag == inSignal) quest.End(outcome);
+        }
+
+        public override void ExposeData()
+        {
+            Scribe_Values.Look(ref inSignal, "inSignal");
+            Scribe_Values.Look(ref outcome, "outcome");
+        }
     }
 
     public class QuestManager : IExposable

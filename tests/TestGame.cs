@@ -49,11 +49,21 @@ namespace Blackout.Tests
             return faction;
         }
 
-        public Pawn Spawn(string name, Faction faction)
+        public Pawn Spawn(string name, Faction faction, Map on = null)
         {
             var pawn = PawnGenerator.GeneratePawn(name, faction);
-            GenSpawn.Spawn(pawn, map.Center, map);
+            GenSpawn.Spawn(pawn, (on ?? map).Center, on ?? map);
             return pawn;
+        }
+
+        /// <summary>A hostile raider downs and carries the captive off the home map.</summary>
+        public KidnappedPawnData Kidnap(Pawn captive, Faction by = null)
+        {
+            Pawn raider = Spawn("Raider", by ?? hostile);
+            HealthUtility.DamageUntilDowned(captive);
+            raider.carryTracker.TryStartCarry(captive, 1);
+            raider.ExitMap();
+            return KidnappedWorldComponent.Instance.GetKidnappedData(captive);
         }
     }
 }
