@@ -27,6 +27,57 @@ namespace Blackout.Tests
             game.colonist.Kill(null);
             Assert.Equal(QuestState.EndedFailed, quest.State);
             Assert.Null(KidnappedWorldComponent.Instance.GetKidnappedData(game.colonist));
+            Assert.DoesNotContain(data.rescueSite, Find.WorldObjects.AllWorldObjects);
+        }
+
+        [Fact]
+        public void JoiningThePlayerRescuesACaptiveOnlyOnAHomeMap()
+        {
+            var game = new TestGame();
+            KidnappedPawnData data = game.Kidnap(game.colonist);
+            Map camp = MapGenerator.GenerateMap(data.rescueSite, 60);
+
+            game.colonist.SetFaction(game.player);
+            Assert.Same(data, KidnappedWorldComponent.Instance.KidnappedPawns.Single());
+
+            GenSpawn.Spawn(game.colonist, game.map.Center, game.map);
+            game.colonist.SetFaction(game.player);
+            Assert.Empty(KidnappedWorldComponent.Instance.KidnappedPawns);
+        }
+
+        [Fact]
+        public void TortureStartsAndWorsensByTheCaptorsHostilityAndTheDaysHeld()
+        {
+            Rand.Seed = 7;
+            var game = new TestGame();
+            Faction pirates = game.AddFaction("Pirates", permanentEnemy: true);
+            pirates.SetHostileTo(game.player, true);
+            KidnappedPawnData byPirates = game.Kidnap(game.colonist, pirates);
+            KidnappedPawnData byRaiders = game.Kidnap(game.Spawn("Bo", game.player));
+            Pawn guest = game.Spawn("Cy", game.player);
+            KidnappedWorldComponent.Instance.RegisterKidnapping(guest, game.neutral);
+            int logStart = Log.Lines.Count;
+
+            Find.TickManager.DoTicks(5 * GenDate.TicksPerDay);
+            Assert.Contains(Log.Lines.Skip(logStart), l => l.StartsWith("[Blackout] Applied Minor torture to Ann"));
+            Assert.DoesNotContain(Log.Lines.Skip(logStart), l => l.Contains("torture to Bo") || l.Contains("torture to Cy"));
+
+            string Torture(KidnappedPawnData data, int daysHeld)
+            {
+                data.tickKidnapped = Find.TickManager.TicksGame - daysHeld * GenDate.TicksPerDay;
+                int start = Log.Lines.Count;
+                for (int roll = 0; roll < 40 && Log.Lines.Count == start; roll++) TortureManager.ApplyTortureEffects(data);
+                return Log.Lines.Skip(start).FirstOrDefault(l => l.StartsWith("[Blackout] Applied"))?.Split(' ')[2];
+            }
+            Assert.Null(Torture(byPirates, 0));
+            Assert.Equal("Minor", Torture(byPirates, 1));
+            Assert.Equal("Moderate", Torture(byPirates, 6));
+            Assert.Equal("Severe", Torture(byPirates, 16));
+            Assert.Equal("Extreme", Torture(byPirates, 31));
+            Assert.Null(Torture(byRaiders, 9));
+            Assert.Equal("Minor", Torture(byRaiders, 10));
+            Assert.Equal("Severe", Torture(byRaiders, 50));
+            Assert.Null(Torture(KidnappedWorldComponent.Instance.GetKidnappedData(guest), 500));
         }
 
         [Fact]
