@@ -1,8 +1,8 @@
 /*
  * The ransom offer itself: SendRansomLetter puts a choice letter on the letter stack that names
  * the captive, the kidnapping faction and the price. Paying runs ExecuteRansomPayment, which
- * checks the silver and brings the pawn home; refusing closes the letter. Either choice removes
- * the letter.
+ * checks the silver and brings the pawn home, and removes the letter once the pawn is no longer
+ * held; a refused payment keeps the offer open. Refusing closes the letter.
  */
 using System.Collections.Generic;
 using RimWorld;
@@ -36,8 +36,9 @@ namespace Blackout
                     {
                         action = () =>
                         {
-                            Find.LetterStack.RemoveLetter(this);
                             ExecuteRansomPayment(data, price);
+                            if (KidnappedWorldComponent.Instance?.GetKidnappedData(data.pawn) == null)
+                                Find.LetterStack.RemoveLetter(this);
                         },
                         resolveTree = true
                     };

@@ -78,6 +78,7 @@ namespace Blackout.Tests
             Assert.Equal("There is no home map to pay the ransom from.", Messages.Received.Last());
             Assert.Equal(3000, Silver(game));
             Assert.False(game.colonist.Spawned);
+            Assert.NotNull(RansomLetter());
             Assert.Same(game.hostile, KidnappedWorldComponent.Instance.KidnappedPawns.Single().kidnappingFaction);
         }
     }
