@@ -22,6 +22,7 @@ namespace Example
             GameStart.LoadMod(modFolder.FullName);
 
             Current.Game = new Game();
+            Rand.Seed = 1; // as the game seeds its random numbers from the world's seed
             Faction player = AddFaction("Colony", isPlayer: true);
             Faction raiders = AddFaction("Raiders");
             raiders.SetHostileTo(player, true);
@@ -55,8 +56,8 @@ namespace Example
             Scribe.LoadGame(save);
             Console.WriteLine($"saved {save.Length} characters; loaded records: {string.Join(", ", KidnappedWorldComponent.Instance.KidnappedPawns.Select(k => $"{k.pawn.LabelShort} held by {k.kidnappingFaction.Name}, site at tile {k.rescueSite.Tile}, quest '{k.rescueQuest.name}'"))}");
 
-            Step("3. Eleven days pass: the ransom offer (day 3) and torture (from day 10); the ransom is paid");
-            Find.TickManager.DoTicks(11 * GenDate.TicksPerDay);
+            Step("3. Two weeks pass: the ransom offer (day 3) and torture (from day 10); the ransom is paid");
+            Find.TickManager.DoTicks(14 * GenDate.TicksPerDay);
             Console.WriteLine($"Ann's injuries: {string.Join(", ", ann.health.hediffSet.hediffs.Select(h => h.def.defName))}");
             var offer = Find.LetterStack.LettersListForReading.OfType<ChoiceLetter>().Single();
             DiaOption pay = offer.Choices.First();
