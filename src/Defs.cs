@@ -1,7 +1,7 @@
 /*
- * Static handles to the mod's hediff, damage, skill, letter and site part defs. RimWorld's DefOf mechanism fills each
- * field by matching its name to a loaded def of that type, and the other files read the defs
- * through these classes.
+ * Static handles to the mod's hediff, damage, skill, letter and site part defs. RimWorld's DefOf
+ * mechanism fills each field by matching its name to a loaded def of that type, and the other
+ * files read the defs through these classes.
  */
 using RimWorld;
 using RimWorld.Planet;

@@ -152,9 +152,10 @@ namespace Blackout
         {
             Quest quest = Quest.MakeRaw();
             quest.name = "RescueQuestName".Translate(data.pawn.Named("PAWN"));
+            string initiated = "Quest" + quest.id + ".Initiated";
             string captiveKilled = "Quest" + quest.id + ".CaptiveKilled";
-            quest.AddPart(new QuestPart_PawnKilled { pawn = data.pawn, inSignal = "Quest" + quest.id + ".Initiated", outSignal = captiveKilled });
-            quest.AddPart(new QuestPart_SiteExists { site = site, inSignal = "Quest" + quest.id + ".Initiated" });
+            quest.AddPart(new QuestPart_PawnKilled { pawn = data.pawn, inSignal = initiated, outSignal = captiveKilled });
+            quest.AddPart(new QuestPart_SiteExists { site = site, inSignal = initiated });
             quest.AddPart(new QuestPart_QuestEnd { inSignal = captiveKilled, outcome = QuestEndOutcome.Fail });
             Find.QuestManager.Add(quest);
             return quest;
