@@ -2,7 +2,8 @@
  * The ransom offer itself: SendRansomLetter puts a choice letter on the letter stack that names
  * the captive, the kidnapping faction and the price. Paying runs ExecuteRansomPayment, which
  * checks the silver and brings the pawn home, and removes the letter once the pawn is no longer
- * held; a refused payment keeps the offer open. Refusing closes the letter.
+ * held; a refused payment keeps the offer open. Refusing closes the letter. The letter saves the
+ * captive by reference and the price, and finds the record through KidnappedWorldComponent.
  */
 using System.Collections.Generic;
 using RimWorld;
@@ -18,15 +19,22 @@ namespace Blackout
                 "LetterLabelRansomOffer".Translate(),
                 "LetterRansomOffer".Translate(data.pawn.Named("PAWN"), data.kidnappingFaction.Named("FACTION"), price.Named("PRICE")),
                 SF_LetterDefOf.SF_RansomOffer);
-            letter.data = data;
+            letter.pawn = data.pawn;
             letter.price = price;
             Find.LetterStack.ReceiveLetter(letter);
         }
 
         public class ChoiceLetter_RansomOffer : ChoiceLetter
         {
-            public KidnappedPawnData data;
+            public Pawn pawn;
             public int price;
+
+            public override void ExposeData()
+            {
+                base.ExposeData();
+                Scribe_References.Look(ref pawn, "pawn");
+                Scribe_Values.Look(ref price, "price");
+            }
 
             public override IEnumerable<DiaOption> Choices
             {
@@ -36,8 +44,8 @@ namespace Blackout
                     {
                         action = () =>
                         {
-                            ExecuteRansomPayment(data, price);
-                            if (KidnappedWorldComponent.Instance?.GetKidnappedData(data.pawn) == null)
+                            ExecuteRansomPayment(KidnappedWorldComponent.Instance?.GetKidnappedData(pawn), price);
+                            if (KidnappedWorldComponent.Instance?.GetKidnappedData(pawn) == null)
                                 Find.LetterStack.RemoveLetter(this);
                         },
                         resolveTree = true

@@ -181,13 +181,20 @@ namespace RimWorld
         public LookTargets(WorldObject worldObject) { targets.Add(worldObject); }
     }
 
-    public class Letter
+    public class Letter : IExposable
     {
         public LetterDef def;
         public string Label;
         public string Text;
         public LookTargets lookTargets;
         public Faction relatedFaction;
+
+        public virtual void ExposeData()
+        {
+            Scribe_Defs.Look(ref def, "def");
+            Scribe_Values.Look(ref Label, "label");
+            Scribe_Values.Look(ref Text, "text");
+        }
     }
 
     public abstract class ChoiceLetter : Letter
@@ -207,9 +214,11 @@ namespace RimWorld
         }
     }
 
-    public class LetterStack
+    public class LetterStack : IExposable
     {
         public List<Letter> LettersListForReading = new List<Letter>();
+
+        public void ExposeData() => Scribe_Collections.Look(ref LettersListForReading, "letters", LookMode.Deep);
 
         public void ReceiveLetter(Letter let, string debugInfo = null)
         {

@@ -1,5 +1,5 @@
 // Stand-in for the game (RimWorld's Verse assembly): an in-memory Scribe that saves a game's
-// quests and world components to XML and loads them back in the game's three passes (values,
+// quests, letters and world components to XML and loads them back in the game's three passes (values,
 // cross-references by load id, post-load init).
 using System;
 using System.Collections.Generic;
@@ -26,7 +26,7 @@ namespace Verse
         internal static XmlElement curParent;
         private static Dictionary<string, ILoadReferenceable> loadedObjects;
 
-        /// <summary>Saves the game's quest manager and world components; returns the saved XML.</summary>
+        /// <summary>Saves the game's quest manager, letter stack and world components; returns the saved XML.</summary>
         public static string SaveGame()
         {
             var doc = new XmlDocument();
@@ -38,7 +38,7 @@ namespace Verse
         }
 
         /// <summary>
-        /// Loads what SaveGame wrote into the current game, replacing its quests and world components.
+        /// Loads what SaveGame wrote into the current game, replacing its quests, letters and world components.
         /// References resolve to the loaded objects and to the pawns, factions and world objects the game holds.
         /// </summary>
         public static void LoadGame(string xml)
@@ -62,6 +62,7 @@ namespace Verse
             curParent = root;
             var game = Current.Game;
             Scribe_Deep.Look(ref game.questManager, "questManager");
+            Scribe_Deep.Look(ref game.letterStack, "letterStack");
             Scribe_Collections.Look(ref game.World.components, "worldComponents", LookMode.Deep);
         }
 
@@ -127,6 +128,17 @@ namespace Verse
                 var node = Scribe.Child(label);
                 value = node == null ? defaultValue : (T)Scribe.FromText(typeof(T), node.InnerText);
             }
+        }
+    }
+
+    public static class Scribe_Defs
+    {
+        public static void Look<T>(ref T value, string label) where T : Def
+        {
+            if (Scribe.mode == LoadSaveMode.Saving && value != null)
+                Scribe.AddChild(Scribe.curParent, label, value.defName);
+            else if (Scribe.mode == LoadSaveMode.LoadingVars)
+                value = DefDatabase<T>.GetNamedSilentFail(Scribe.Child(label)?.InnerText);
         }
     }
 

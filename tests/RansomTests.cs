@@ -44,6 +44,24 @@ namespace Blackout.Tests
         }
 
         [Fact]
+        public void AnOfferOpenWhenTheGameWasSavedPaysOutAfterLoading()
+        {
+            var game = new TestGame();
+            AddSilver(game, 3000, 2);
+            game.Kidnap(game.colonist);
+            Find.TickManager.DoTicks(3 * GenDate.TicksPerDay);
+            string xml = Scribe.SaveGame();
+            Find.LetterStack.LettersListForReading.Clear();
+            Scribe.LoadGame(xml);
+
+            RansomLetter().Choices.First().action();
+            Assert.Equal(3000 - 2950, Silver(game));
+            Assert.Same(game.map, game.colonist.Map);
+            Assert.Empty(KidnappedWorldComponent.Instance.KidnappedPawns);
+            Assert.Null(RansomLetter());
+        }
+
+        [Fact]
         public void NonHostileCaptorsAskSoonerAndCheaperAndPermanentEnemiesNeverAsk()
         {
             var game = new TestGame();
