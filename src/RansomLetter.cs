@@ -2,7 +2,8 @@
  * The ransom offer itself: SendRansomLetter puts a choice letter on the letter stack that names
  * the captive, the kidnapping faction and the price. Paying runs ExecuteRansomPayment, which
  * checks the silver and brings the pawn home, and removes the letter once the pawn is no longer
- * held; a refused payment keeps the offer open. Refusing closes the letter. The letter saves the
+ * held; a refused payment keeps the offer open. Paying for a captive who is no longer held takes
+ * no silver and closes the letter. Refusing closes the letter. The letter saves the
  * captive by reference and the price, and finds the record through KidnappedWorldComponent.
  */
 using System.Collections.Generic;
@@ -44,7 +45,9 @@ namespace Blackout
                     {
                         action = () =>
                         {
-                            ExecuteRansomPayment(KidnappedWorldComponent.Instance?.GetKidnappedData(pawn), price);
+                            KidnappedPawnData data = KidnappedWorldComponent.Instance?.GetKidnappedData(pawn);
+                            if (data != null)
+                                ExecuteRansomPayment(data, price);
                             if (KidnappedWorldComponent.Instance?.GetKidnappedData(pawn) == null)
                                 Find.LetterStack.RemoveLetter(this);
                         },

@@ -62,6 +62,20 @@ namespace Blackout.Tests
         }
 
         [Fact]
+        public void PayingAnOfferForACaptiveWhoDiedTakesNoSilverAndClosesTheLetter()
+        {
+            var game = new TestGame();
+            AddSilver(game, 3000, 2);
+            game.Kidnap(game.colonist);
+            Find.TickManager.DoTicks(3 * GenDate.TicksPerDay);
+            game.colonist.Kill(null);
+
+            RansomLetter().Choices.First().action();
+            Assert.Equal(3000, Silver(game));
+            Assert.Null(RansomLetter());
+        }
+
+        [Fact]
         public void NonHostileCaptorsAskSoonerAndCheaperAndPermanentEnemiesNeverAsk()
         {
             var game = new TestGame();
