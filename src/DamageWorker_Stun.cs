@@ -4,7 +4,7 @@
  * hit of at least 100 with at least 0.15 penetration is treated as a taser shot that tops severity
  * up to the pawn's knockout threshold. Any other hit is scaled down by worn blunt armour and by
  * FortitudeSystem's skill mitigation. Both paths grant fortitude XP and go through
- * AddStunToHediff, which either creates the hediff or hands the amount to
+ * AddStunToHediff, which creates the hediff if the pawn has none and hands the amount to
  * Hediff_ConsciousnessLoss.
  */
 using RimWorld;
@@ -160,13 +160,14 @@ namespace Blackout
 
         public static void AddStunToHediff(Pawn pawn, float amount)
         {
-            // A fresh hediff has its severity clamped to 0–1 and this branch runs no knockout
-            // check itself; for an existing hediff, AddStunSeverity does the check.
+            // A fresh hediff starts at zero and takes the amount through AddStunSeverity, like an
+            // existing one, so a first hit that reaches the threshold knocks out at once.
             if (!(pawn.health.hediffSet.GetFirstHediffOfDef(SF_HediffDefOf.SF_ConsciousnessLoss) is Hediff_ConsciousnessLoss consciousnessLoss))
             {
                 Hediff newHediff = HediffMaker.MakeHediff(SF_HediffDefOf.SF_ConsciousnessLoss, pawn);
-                newHediff.Severity = Mathf.Clamp(amount, 0f, 1f);
+                newHediff.Severity = 0f;
                 pawn.health.AddHediff(newHediff);
+                ((Hediff_ConsciousnessLoss)newHediff).AddStunSeverity(amount);
             }
             else
             {

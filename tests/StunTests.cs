@@ -63,19 +63,16 @@ namespace Blackout.Tests
         public void ATaserShotIgnoresArmourAndTopsUpToTheThresholdButSparesAPawnAlreadyOut()
         {
             var game = new TestGame();
-            Pawn shot = WithFortitude(game, "Shot", 0, 0.8f);
+            Pawn shot = WithFortitude(game, "Shot", 10, 0.8f);
             Pawn grazed = WithFortitude(game, "Grazed", 0, 0.8f);
 
             grazed.TakeDamage(new DamageInfo(SF_DamageDefOf.SF_StunDamage, 100f, 0.1f));
             shot.TakeDamage(new DamageInfo(SF_DamageDefOf.SF_StunDamage, 100f, 0.15f));
             Assert.Equal(1f - 0.7f * 0.525f, Stun(grazed), 4);
-            Assert.Equal(1f, Stun(shot));
-
-            shot.TakeDamage(new DamageInfo(SF_DamageDefOf.SF_StunDamage, 100f, 0.15f));
             Assert.True(shot.health.hediffSet.HasHediff(SF_HediffDefOf.SF_KnockedOut));
-            Assert.Equal(200f + 200f + 100f, FortitudeXp(shot));
+            Assert.Equal(200f + 100f, FortitudeXp(shot));
             Assert.True(shot.TakeDamage(new DamageInfo(SF_DamageDefOf.SF_StunDamage, 100f, 0.15f)).diminished);
-            Assert.Equal(500f, FortitudeXp(shot));
+            Assert.Equal(300f, FortitudeXp(shot));
             Assert.Equal(0f, Stun(shot));
         }
 
