@@ -2,8 +2,8 @@
  * Before injury damage reaches a body part, a living flesh pawn that has a Fortitude skill gains
  * XP from the incoming amount. Then, if its level is above zero, the damage is scaled down by 2.5%
  * per level, capped at 50%. XP is granted before the reduction, so it is based on the full,
- * unreduced amount. The prefix replaces the DamageInfo through its ref parameter, so the original
- * method applies the reduced value.
+ * unreduced amount. The prefix sets the DamageInfo's amount through its ref parameter, so the
+ * original method applies the reduced value.
  */
 using HarmonyLib;
 using RimWorld;
@@ -29,7 +29,7 @@ namespace Blackout
         private const float MaxPhysicalResist = 0.50f; // 50% max reduction from fortitude alone
         
         /// <summary>
-        /// Because dinfo is passed by ref, reassigning it changes the damage the original
+        /// Because dinfo is passed by ref, changing its amount changes the damage the original
         /// ApplyDamageToPart goes on to use.
         /// </summary>
         private static void Prefix(ref DamageInfo dinfo, Pawn pawn)
@@ -61,27 +61,10 @@ namespace Blackout
             // Flat reduction against incoming damage
             float originalDamage = dinfo.Amount;
             // For example, level 8 gives 0.2, so 10 damage becomes 8; level 25 clamps to 0.5, so
-            // 10 becomes 5. The rebuilt DamageInfo copies def, armor penetration, angle,
-            // instigator, hit part, weapon, category and intended target, while the remaining
-            // constructor arguments are fixed values rather than taken from the incoming dinfo.
+            // 10 becomes 5. Only the amount changes; every other part of the incoming dinfo stays.
             float reducedAmount = originalDamage * (1f - resistPercent);
             // Apply the modified damage
-            dinfo = new DamageInfo(
-                dinfo.Def,
-                reducedAmount,
-                dinfo.ArmorPenetrationInt,
-                dinfo.Angle,
-                dinfo.Instigator,
-                dinfo.HitPart,
-                dinfo.Weapon,
-                dinfo.Category,
-                dinfo.IntendedTarget,
-                true,  // instigatorGuilty
-                true,  // spawnFilth
-                QualityCategory.Normal,  // weaponQuality - default
-                true,  // checkForJobOverride
-                false  // preventCascade
-            );
+            dinfo.SetAmount(reducedAmount);
         }
     }
 }

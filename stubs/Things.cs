@@ -17,8 +17,6 @@ namespace Verse
 
     public enum DestroyMode { Vanish, KillFinalize }
 
-    public enum QualityCategory { Awful, Poor, Normal, Good, Excellent, Masterwork, Legendary }
-
     public class Thing : ILoadReferenceable
     {
         private static int nextID = 1;
@@ -328,34 +326,20 @@ namespace Verse
 
     public struct DamageInfo
     {
-        public enum SourceCategory { ThingOrUnknown, Collapse }
-
         public DamageDef Def { get; }
-        public float Amount { get; }
+        public float Amount { get; private set; }
         public float ArmorPenetrationInt { get; }
-        public float Angle { get; }
-        public Thing Instigator { get; }
         public BodyPartRecord HitPart { get; }
-        public ThingDef Weapon { get; }
-        public SourceCategory Category { get; }
-        public Thing IntendedTarget { get; }
 
-        public DamageInfo(DamageDef def, float amount, float armorPenetration = 0f, float angle = -1f,
-            Thing instigator = null, BodyPartRecord hitPart = null, ThingDef weapon = null,
-            SourceCategory category = SourceCategory.ThingOrUnknown, Thing intendedTarget = null,
-            bool instigatorGuilty = true, bool spawnFilth = true, QualityCategory weaponQuality = QualityCategory.Normal,
-            bool checkForJobOverride = true, bool preventCascade = false)
+        public DamageInfo(DamageDef def, float amount, float armorPenetration = 0f, BodyPartRecord hitPart = null)
         {
             Def = def;
             Amount = amount;
             ArmorPenetrationInt = armorPenetration;
-            Angle = angle;
-            Instigator = instigator;
             HitPart = hitPart;
-            Weapon = weapon;
-            Category = category;
-            IntendedTarget = intendedTarget;
         }
+
+        public void SetAmount(float newAmount) => Amount = newAmount;
     }
 
     public class DamageWorker
