@@ -164,15 +164,11 @@ namespace Blackout
             // existing one, so a first hit that reaches the threshold knocks out at once.
             if (!(pawn.health.hediffSet.GetFirstHediffOfDef(SF_HediffDefOf.SF_ConsciousnessLoss) is Hediff_ConsciousnessLoss consciousnessLoss))
             {
-                Hediff newHediff = HediffMaker.MakeHediff(SF_HediffDefOf.SF_ConsciousnessLoss, pawn);
-                newHediff.Severity = 0f;
-                pawn.health.AddHediff(newHediff);
-                ((Hediff_ConsciousnessLoss)newHediff).AddStunSeverity(amount);
+                consciousnessLoss = (Hediff_ConsciousnessLoss)HediffMaker.MakeHediff(SF_HediffDefOf.SF_ConsciousnessLoss, pawn);
+                consciousnessLoss.Severity = 0f;
+                pawn.health.AddHediff(consciousnessLoss);
             }
-            else
-            {
-                consciousnessLoss.AddStunSeverity(amount);
-            }
+            consciousnessLoss.AddStunSeverity(amount);
         }
     }
 }
