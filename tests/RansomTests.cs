@@ -19,6 +19,15 @@ namespace Blackout.Tests
         private static ChoiceLetter RansomLetter() =>
             Find.LetterStack.LettersListForReading.OfType<ChoiceLetter>().SingleOrDefault(l => l.def == SF_LetterDefOf.SF_RansomOffer);
 
+        private static TestGame GameWithAnOpenOffer(int silver)
+        {
+            var game = new TestGame();
+            AddSilver(game, silver, 2);
+            game.Kidnap(game.colonist);
+            Find.TickManager.DoTicks(3 * GenDate.TicksPerDay);
+            return game;
+        }
+
         [Fact]
         public void AfterThreeDaysTheOfferArrivesAndPayingTakesSilverAcrossStacksAndBringsThePawnHome()
         {
@@ -46,10 +55,7 @@ namespace Blackout.Tests
         [Fact]
         public void AnOfferOpenWhenTheGameWasSavedPaysOutAfterLoading()
         {
-            var game = new TestGame();
-            AddSilver(game, 3000, 2);
-            game.Kidnap(game.colonist);
-            Find.TickManager.DoTicks(3 * GenDate.TicksPerDay);
+            var game = GameWithAnOpenOffer(3000);
             string xml = Scribe.SaveGame();
             Find.LetterStack.LettersListForReading.Clear();
             Scribe.LoadGame(xml);
@@ -64,10 +70,7 @@ namespace Blackout.Tests
         [Fact]
         public void PayingAnOfferForACaptiveWhoDiedTakesNoSilverAndClosesTheLetter()
         {
-            var game = new TestGame();
-            AddSilver(game, 3000, 2);
-            game.Kidnap(game.colonist);
-            Find.TickManager.DoTicks(3 * GenDate.TicksPerDay);
+            var game = GameWithAnOpenOffer(3000);
             game.colonist.Kill(null);
 
             RansomLetter().Choices.First().action();
@@ -94,10 +97,7 @@ namespace Blackout.Tests
         [Fact]
         public void PayingWithTooLittleSilverOrNoHomeMapIsRefusedAndChangesNothing()
         {
-            var game = new TestGame();
-            AddSilver(game, 2900, 2);
-            game.Kidnap(game.colonist);
-            Find.TickManager.DoTicks(3 * GenDate.TicksPerDay);
+            var game = GameWithAnOpenOffer(2900);
             DiaOption pay = RansomLetter().Choices.First();
 
             pay.action();
