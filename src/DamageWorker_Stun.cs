@@ -116,9 +116,8 @@ namespace Blackout
             float threshold = FortitudeSystem.GetKnockoutThreshold(pawn);
 
             // How much stun is still needed to knock out this pawn?
-            var existingConsciousnessLoss = pawn.health.hediffSet
-                .GetFirstHediffOfDef(SF_HediffDefOf.SF_ConsciousnessLoss) as Hediff_ConsciousnessLoss;
-            float currentSeverity  = existingConsciousnessLoss?.Severity ?? 0f;
+            float currentSeverity  = pawn.health.hediffSet
+                .GetFirstHediffOfDef(SF_HediffDefOf.SF_ConsciousnessLoss)?.Severity ?? 0f;
             // Worked: threshold 1.25 and current 0.4 give needed 0.85; with armour mitigation 0.3
             // the armour term is 1.25×0.7=0.875, so 0.875 is added and the total reaches the
             // threshold.

@@ -90,7 +90,7 @@ namespace Blackout
             // The duration is set only when the knocked-out hediff has a disappears comp.
             if (disappearsComp != null)
             {
-                disappearsComp.ticksToDisappear = (int)(1.0f * 3600f * (1f - durationModifier));
+                disappearsComp.ticksToDisappear = (int)(3600f * (1f - durationModifier));
             }
 
             pawn.health.AddHediff(knockedOutHediff);

@@ -59,10 +59,9 @@ namespace Blackout
             float resistPercent = Mathf.Clamp(fortitudeSkill.Level * PhysicalResistPerLevel, 0f, MaxPhysicalResist);
             
             // Flat reduction against incoming damage
-            float originalDamage = dinfo.Amount;
             // For example, level 8 gives 0.2, so 10 damage becomes 8; level 25 clamps to 0.5, so
             // 10 becomes 5. Only the amount changes; every other part of the incoming dinfo stays.
-            float reducedAmount = originalDamage * (1f - resistPercent);
+            float reducedAmount = dinfo.Amount * (1f - resistPercent);
             // Apply the modified damage
             dinfo.SetAmount(reducedAmount);
         }

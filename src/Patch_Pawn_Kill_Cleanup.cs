@@ -16,8 +16,7 @@ namespace Blackout
             var component = KidnappedWorldComponent.Instance;
             if (component == null) return;
 
-            var data = component.GetKidnappedData(__instance);
-            if (data != null)
+            if (component.GetKidnappedData(__instance) != null)
             {
                 component.UnregisterKidnapping(__instance, false);
             }

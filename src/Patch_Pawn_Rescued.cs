@@ -19,8 +19,7 @@ namespace Blackout
             var component = KidnappedWorldComponent.Instance;
             if (component == null) return;
 
-            KidnappedPawnData data = component.GetKidnappedData(__instance);
-            __state = data != null;
+            __state = component.GetKidnappedData(__instance) != null;
         }
 
         static void Postfix(Pawn __instance, Faction newFaction, bool __state)

@@ -128,9 +128,8 @@ namespace Blackout
                 {
                     // The int converts implicitly to PlanetTile for the world-object and
                     // settlement checks, while the distance check below uses the raw int.
-                    PlanetTile planetTile = tile;
-                    if (!Find.WorldObjects.AnyWorldObjectAt(planetTile) && 
-                        TileFinder.IsValidTileForNewSettlement(planetTile))
+                    if (!Find.WorldObjects.AnyWorldObjectAt(tile) && 
+                        TileFinder.IsValidTileForNewSettlement(tile))
                     {
                         float dist = Find.WorldGrid.ApproxDistanceInTiles(rootTile, tile);
                         if (dist >= minDist && dist <= maxDist)

@@ -362,8 +362,7 @@ namespace Blackout
         private static void ApplyMentalStress(Pawn pawn, float amount)
         {
             // Unlike the wound defs, this def is looked up on every call rather than cached.
-            string stressDefName = "Kidnapped_TortureTrauma";
-            HediffDef stressDef = DefDatabase<HediffDef>.GetNamedSilentFail(stressDefName);
+            HediffDef stressDef = DefDatabase<HediffDef>.GetNamedSilentFail("Kidnapped_TortureTrauma");
             if (stressDef == null) return;
 
             Hediff existing = pawn.health.hediffSet.GetFirstHediffOfDef(stressDef);
