@@ -19,7 +19,7 @@ namespace Blackout
         /// </summary>
         private const float BaseDecayPerDay  = 6.7f;
         private const float DecayScalePerLevel = 0.05f;
-        private const float TicksPerDay      = 60000f;
+        private const float TicksPerDay      = GenDate.TicksPerDay;
         private const int   CheckInterval    = 60;
         private const float MinSeverityThreshold = 0.02f;
 

@@ -18,9 +18,9 @@ namespace Blackout
         private List<KidnappedPawnData> kidnappedPawns = new List<KidnappedPawnData>();
 
         /// <summary>
-        /// 60000 ticks, one in-game day.
+        /// One in-game day.
         /// </summary>
-        private const int TortureCheckInterval = 60000;
+        private const int TortureCheckInterval = GenDate.TicksPerDay;
 
         public KidnappedWorldComponent(World world) : base(world)
         {
@@ -89,7 +89,7 @@ namespace Blackout
         public override void WorldComponentTick()
         {
             base.WorldComponentTick();
-            // Runs only on ticks that are multiples of 60000.
+            // Runs only on ticks that are whole days.
             if (Find.TickManager.TicksGame % TortureCheckInterval != 0)
             {
                 return;
