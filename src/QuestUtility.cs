@@ -87,11 +87,11 @@ namespace Blackout
             }
             
             // Find tiles near other faction settlements first (raid routes), then fall back to near player
-            var otherSettlements = Find.WorldObjects.Settlements.Where(s => s.Faction == faction).ToList();
+            var kidnapperSettlements = Find.WorldObjects.Settlements.Where(s => s.Faction == faction).ToList();
             
             // Prefer raid origin route - try multiple times to get different tiles
-            if (otherSettlements.Count > 0 && 
-                TryFindTileNear(otherSettlements.OrderBy(s => Find.WorldGrid.ApproxDistanceInTiles(s.Tile, playerTile)).First().Tile, 5, 15, out int tileNearSettlement))
+            if (kidnapperSettlements.Count > 0 && 
+                TryFindTileNear(kidnapperSettlements.OrderBy(s => Find.WorldGrid.ApproxDistanceInTiles(s.Tile, playerTile)).First().Tile, 5, 15, out int tileNearSettlement))
             {
                 // This tile lies 5 to 15 tiles from the kidnapping faction's settlement that is
                 // nearest the player's home.

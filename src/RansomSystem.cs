@@ -61,9 +61,9 @@ namespace Blackout
         {
             float marketValue = data.pawn.MarketValue;
             float multiplier = hostile ? RansomMultiplier_Hostile : RansomMultiplier_Neutral;
-            float dayMultiplier = data.DaysHeld * RansomPerDay;
+            float daysHeldSurcharge = data.DaysHeld * RansomPerDay;
             
-            return (int)(marketValue * multiplier + dayMultiplier);
+            return (int)(marketValue * multiplier + daysHeldSurcharge);
         }
 
         /// <summary>
