@@ -4,7 +4,6 @@
  * parameterless constructor serves loading, where ExposeData fills the fields. IsValid fails once
  * the pawn is dead or the faction reference is lost.
  */
-using UnityEngine;
 using RimWorld;
 using RimWorld.Planet;
 using Verse;

@@ -8,9 +8,7 @@
 using HarmonyLib;
 using RimWorld;
 using Verse;
-using System.Linq;
 using UnityEngine;
-using Verse.Sound;
 
 namespace Blackout
 {

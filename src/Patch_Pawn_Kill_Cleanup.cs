@@ -3,7 +3,6 @@
  * removed rather than rescued.
  */
 using HarmonyLib;
-using RimWorld.Planet;
 using Verse;
 
 namespace Blackout

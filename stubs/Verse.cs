@@ -196,12 +196,6 @@ namespace Verse
     }
 }
 
-namespace Verse.Sound
-{
-    // Holds nothing the mod calls; it is here because a mod file imports this namespace.
-    public static class SoundStarter { }
-}
-
 namespace UnityEngine
 {
     public static class Mathf
